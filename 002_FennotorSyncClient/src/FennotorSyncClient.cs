@@ -48,7 +48,7 @@ namespace Fennotor.Sync.Client
 			var clientNo = ((object)u.GetProp(PROP_KEY_CLIENT_NUMBER, -1)).To<int>();
 			var clientYear = ((object)u.GetProp(PROP_KEY_CLIENT_YEAR, -1)).To<int>();
 			// A missing user id arrives as 0.
-			object uniUserId = u.getProp("user_id", 0);
+			object uniUserId = u.GetProp("user_id", 0);
 
 			InvokeSync(sqlBld.ToString(), uniUserId.TryTo<int>(), clientNo, clientYear);
 		}
