@@ -62,13 +62,17 @@ namespace Fennotor.Sync.Client
 
 		private void InvokeSync(string connectionString, int uniUserId, int clientNo, int clientYear)
 		{
+			IFennotorSyncControl I = null;
 			try	{
-				var I = ChannelFactory.CreateChannel();
+				I = ChannelFactory.CreateChannel();
 				I.StartSync(connectionString, uniUserId, clientNo, clientYear);
+				((IClientChannel)I).Close();
 			}
 			catch (EndpointNotFoundException) {
-				var I = ChannelFactoryService.CreateChannel();
+				((IClientChannel)I).Abort();
+				I = ChannelFactoryService.CreateChannel();
 				I.StartSync(connectionString, uniUserId, clientNo, clientYear);
+				((IClientChannel)I).Close();
 			}
 		}
 	

@@ -234,14 +234,18 @@ namespace PeldaTor
             }
             while (!this.Stopping)
             {
-                if (this.SyncQueue.Count < 1)
+                if (this.Paused || this.SyncQueue.Count < 1)
                 {
-                    //sleeps 2 seconds if there are no sync tasks
+                    //sleeps 2 seconds while paused or if there are no sync tasks
                     Thread.Sleep(2000);
                     continue;
                 }
                 // pulls one sync task from SyncQueue
-                var qItem = this.SyncQueue.Dequeue();
+                QueuedSync qItem;
+                lock (this.SyncQueue)
+                {
+                    qItem = this.SyncQueue.Dequeue();
+                }
                 ISyncSettingProvider sp = qItem.SyncSettingProvider;
                 ISyncManager sm;
                 try
@@ -277,7 +281,10 @@ namespace PeldaTor
                             }
                             if (syncFailed)
                             {
-                                this.SyncQueue.Enqueue(qItem);
+                                lock (this.SyncQueue)
+                                {
+                                    this.SyncQueue.Enqueue(qItem);
+                                }
                             }
                         }
                     }
@@ -288,6 +295,7 @@ namespace PeldaTor
                     this.OnMessage(str);
                 }
             }
+            host.Close();
             try
             {
                 EventLog.WriteEntry("Stopped.");
@@ -344,7 +352,10 @@ namespace PeldaTor
             {
                 ssp = new SyncSettingProvider(ID, ucc);
                 qs = new QueuedSync(ssp);
-                this.SyncQueue.Enqueue(qs);
+                lock (this.SyncQueue)
+                {
+                    this.SyncQueue.Enqueue(qs);
+                }
             }
         }
         void IFennotorSyncControl.CancelSync()
