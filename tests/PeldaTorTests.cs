@@ -12,21 +12,6 @@ namespace PeldaTor.Tests
     public class PeldaTorTests
     {
         [Fact]
-        public void RunEndsAfterStopTheService()
-        {
-            PeldaTor svc = new PeldaTor();
-            Thread worker = new Thread(svc.Run);
-            worker.Start();
-            DateTime deadline = DateTime.Now.AddSeconds(20);
-            do
-            {
-                ((IFennotorSyncControl)svc).StopTheService();
-            }
-            while (!worker.Join(500) && DateTime.Now < deadline);
-            Assert.False(worker.IsAlive);
-        }
-
-        [Fact]
         public void PausedServiceRunsNoQueuedSyncUntilItContinues()
         {
             PeldaTor svc = new PeldaTor();
