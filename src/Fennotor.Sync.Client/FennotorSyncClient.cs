@@ -31,10 +31,9 @@ namespace Fennotor.Sync.Client
 		{
 			dynamic u = connection.US;
 			SqlConnectionStringBuilder sqlBld = new SqlConnectionStringBuilder();
-			SqlConnectionStringBuilder sqlBld_withBlock = sqlBld;
-			sqlBld_withBlock.DataSource = u.serverName.db;
-			sqlBld_withBlock.UserID = u.user.db;
-			sqlBld_withBlock.Password = u.pwd.db;
+			sqlBld.DataSource = u.serverName.db;
+			sqlBld.UserID = u.user.db;
+			sqlBld.Password = u.pwd.db;
 			// An empty database user name switches the login to Windows integrated security.
 			if (sqlBld.UserID.Length < 1)
 			{
