@@ -19,12 +19,12 @@ namespace Fennotor.Sync.Client
 		
 		public FennotorSyncClient()
 		{
-			InstanceContext InstanceContext1 = new InstanceContext(new FennotorSyncEventsNull());
+			InstanceContext instanceContext = new InstanceContext(new FennotorSyncEventsNull());
 			// Per-user endpoint: the pipe name carries the Windows user name and session id, so
 			// each logged-on session reaches its own service instance.
-			ChannelFactory = new DuplexChannelFactory<IFennotorSyncControl>(InstanceContext1, new System.ServiceModel.NetNamedPipeBinding(), "net.pipe://localhost/FennotorSyncControl_" + Environment.UserName + "_" + Process.GetCurrentProcess().SessionId);
+			ChannelFactory = new DuplexChannelFactory<IFennotorSyncControl>(instanceContext, new NetNamedPipeBinding(), "net.pipe://localhost/FennotorSyncControl_" + Environment.UserName + "_" + Process.GetCurrentProcess().SessionId);
 			// Machine-wide endpoint, used only when the per-user pipe is not found.
-			ChannelFactoryService = new DuplexChannelFactory<IFennotorSyncControl>(InstanceContext1, new System.ServiceModel.NetNamedPipeBinding(), "net.pipe://localhost/FennotorSyncControl");
+			ChannelFactoryService = new DuplexChannelFactory<IFennotorSyncControl>(instanceContext, new NetNamedPipeBinding(), "net.pipe://localhost/FennotorSyncControl");
 		}
 		
 		public void StartSync(IUniClientConnection connection)
@@ -61,17 +61,17 @@ namespace Fennotor.Sync.Client
 
 		private void InvokeSync(string connectionString, int uniUserId, int clientNo, int clientYear)
 		{
-			IFennotorSyncControl I = null;
+			IFennotorSyncControl channel = null;
 			try	{
-				I = ChannelFactory.CreateChannel();
-				I.StartSync(connectionString, uniUserId, clientNo, clientYear);
-				((IClientChannel)I).Close();
+				channel = ChannelFactory.CreateChannel();
+				channel.StartSync(connectionString, uniUserId, clientNo, clientYear);
+				((IClientChannel)channel).Close();
 			}
 			catch (EndpointNotFoundException) {
-				((IClientChannel)I).Abort();
-				I = ChannelFactoryService.CreateChannel();
-				I.StartSync(connectionString, uniUserId, clientNo, clientYear);
-				((IClientChannel)I).Close();
+				((IClientChannel)channel).Abort();
+				channel = ChannelFactoryService.CreateChannel();
+				channel.StartSync(connectionString, uniUserId, clientNo, clientYear);
+				((IClientChannel)channel).Close();
 			}
 		}
 	
