@@ -145,8 +145,7 @@ namespace PeldaTor
 
         private void OnStatusChanged(SyncStatusChange statusChange)
         {
-            SyncStatus s = statusChange.Status;
-            this.LastStatus = s;
+            this.LastStatus = statusChange.Status;
             if (this.StatusChangedEvent != null)
             {
                 var invList = this.StatusChangedEvent.GetInvocationList().Cast<Action<SyncStatusChange>>();
@@ -291,8 +290,7 @@ namespace PeldaTor
                 }
                 catch (Exception ex)
                 {
-                    String str = string.Format("Sync attempt generated an error: {0}", ex.ToString());
-                    this.OnMessage(str);
+                    this.OnMessage(string.Format("Sync attempt generated an error: {0}", ex));
                 }
             }
             host.Close();
@@ -346,12 +344,9 @@ namespace PeldaTor
             IUniClientConnection ucc = ConnectionHelper.CreateUniClientConnectionFromUS(userContext);
 
             IList<int> syncSettingIDList = ucc.GetList<int>("SELECT ID FROM t..SyncSettings WHERE Enable <> 0");
-            SyncSettingProvider ssp;
-            QueuedSync qs;
             foreach (int ID in syncSettingIDList)
             {
-                ssp = new SyncSettingProvider(ID, ucc);
-                qs = new QueuedSync(ssp);
+                QueuedSync qs = new QueuedSync(new SyncSettingProvider(ID, ucc));
                 lock (this.SyncQueue)
                 {
                     this.SyncQueue.Enqueue(qs);
