@@ -486,19 +486,19 @@ namespace PeldaTor
             try
             {
                 DateTime dt = DateTime.Now;
-                DateTimeFormatInfo fi1 = new DateTimeFormatInfo();
-                DateTimeFormatInfo fi2 = new DateTimeFormatInfo();
-                fi1.MonthDayPattern = "yyyy.MM.dd HH:mm:ss";
-                fi2.MonthDayPattern = "yyyy_MM_dd";
+                DateTimeFormatInfo timeFormat = new DateTimeFormatInfo();
+                DateTimeFormatInfo fileDateFormat = new DateTimeFormatInfo();
+                timeFormat.MonthDayPattern = "yyyy.MM.dd HH:mm:ss";
+                fileDateFormat.MonthDayPattern = "yyyy_MM_dd";
                 String strPAth = @"C:\Log";
-                String LogFileName = strPAth+@"\" + "PeldaTor_" + dt.ToString("m", fi2) + ".log";
+                String LogFileName = strPAth+@"\" + "PeldaTor_" + dt.ToString("m", fileDateFormat) + ".log";
                 
                 if (Directory.Exists(strPAth))
                 {
                     FileStream aFile = new FileStream(LogFileName, FileMode.Append, FileAccess.Write, FileShare.Write);
                     aFile.Close();
                     StreamWriter sw = new StreamWriter(LogFileName, true, Encoding.ASCII);
-                    string MsgToLog = dt.ToString("m", fi1) + " " + MsgType + " " + Msg + "\n";
+                    string MsgToLog = dt.ToString("m", timeFormat) + " " + MsgType + " " + Msg + "\n";
                     sw.Write(MsgToLog);
                     sw.Close();
                 }
